@@ -19,7 +19,7 @@ namespace LethalMimics
     ///  - The host decides when an enemy mimics someone and sends a play message naming the enemy's
     ///    NetworkObject and the clip. Each client plays it with a local speaker; the host plays it locally.
     /// </summary>
-    internal sealed class MimicManager : MonoBehaviour
+    public sealed class MimicManager : MonoBehaviour
     {
         public static MimicManager Instance { get; private set; }
 
