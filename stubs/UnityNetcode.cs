@@ -331,7 +331,7 @@ namespace Unity.Netcode
         private static void Write(Stream link, string name, byte[] bytes)
         {
             var frame = new MemoryStream();
-            using (var w = new BinaryWriter(frame))
+            using (var w = new BinaryWriter(frame, System.Text.Encoding.UTF8, true))
             {
                 w.Write(name);
                 w.Write(bytes.Length);
