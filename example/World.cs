@@ -186,7 +186,7 @@ public sealed class World : IDisposable
             $"[audio] {(owner != null ? owner.gameObject.name + "/" : "")}{path} at {source.transform.position}: {clip.length:0.00}s, {clip.frequency} Hz, pitch {source.pitch:0.00}, volume {source.volume:0.00}, 3D {source.spatialBlend:0.#}, rolloff {source.rolloffMode} {source.minDistance:0.#}-{source.maxDistance:0.#} m, mixer {(source.outputAudioMixerGroup != null ? source.outputAudioMixerGroup.name : "none")} -> {file}"));
     }
 
-    private static void WriteWav(string file, float[] samples, int rate, int channels)
+    public static void WriteWav(string file, float[] samples, int rate, int channels)
     {
         using var w = new BinaryWriter(File.Create(file));
         w.Write("RIFF"u8);
