@@ -56,11 +56,7 @@ namespace Dissonance
 
         public void SubscribeToRecordedAudio(IMicrophoneSubscriber listener) => subscribers.Add(listener);
 
-        public void UnsubscribeFromRecordedAudio(IMicrophoneSubscriber listener) => subscribers.Remove(listener);
-
         public void SubcribeToVoiceActivation(IVoiceActivationListener listener) => listeners.Add(listener);
-
-        public void UnsubscribeFromVoiceActivation(IVoiceActivationListener listener) => listeners.Remove(listener);
 
         /// <summary>The host's side: the microphone plays this WAV file from now on, then silence.</summary>
         public void PlayMicrophoneFile(string path)

@@ -258,11 +258,9 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random rng = new System.Random();
+        private static readonly System.Random rng = new System.Random();
 
         public static float value => (float)rng.NextDouble();
-
-        public static void InitState(int seed) => rng = new System.Random(seed);
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + ((float)rng.NextDouble() * (maxInclusive - minInclusive));
 

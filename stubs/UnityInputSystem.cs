@@ -14,23 +14,15 @@ namespace UnityEngine.InputSystem
     }
 
     public sealed class InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null,
-        string interactions = null, string processors = null, string expectedControlType = null) : IDisposable
+        string interactions = null, string processors = null, string expectedControlType = null)
     {
         private bool enabled;
 
-        public string name { get; } = name;
-
         public void Enable() => enabled = true;
-
-        public void Disable() => enabled = false;
-
-        public void Dispose() => enabled = false;
 
         public bool IsPressed() => enabled && InputSystem.Control(binding).Down;
 
         public bool WasPressedThisFrame() => enabled && InputSystem.Control(binding).PressedFrame == Time.frameCount;
-
-        public bool WasReleasedThisFrame() => enabled && InputSystem.Control(binding).ReleasedFrame == Time.frameCount;
     }
 
     public static class InputSystem
@@ -51,7 +43,6 @@ namespace UnityEngine.InputSystem
                 if (control.Down == down) continue;
                 control.Down = down;
                 if (down) control.PressedFrame = Time.frameCount;
-                else control.ReleasedFrame = Time.frameCount;
             }
         }
 
@@ -66,7 +57,6 @@ namespace UnityEngine.InputSystem
         {
             public bool Down;
             public int PressedFrame = -1;
-            public int ReleasedFrame = -1;
         }
     }
 }

@@ -52,8 +52,6 @@ namespace Unity.Netcode
             this.maxSize = Math.Max(size, maxSize);
         }
 
-        public int Length => position;
-
         public unsafe void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             Reserve(sizeof(T));
@@ -177,12 +175,9 @@ namespace Unity.Netcode
 
         public static NetworkManager Singleton { get; private set; }
 
-        public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer;
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => connected;
@@ -196,7 +191,7 @@ namespace Unity.Netcode
         {
             listener = new TcpListener(IPAddress.Parse(ConnectionAddress), ConnectionPort);
             listener.Start();
-            IsServer = IsClient = IsConnectedClient = true;
+            IsServer = IsConnectedClient = true;
             LocalClientId = 0;
             connected.Add(0);
             var l = listener;
@@ -224,7 +219,6 @@ namespace Unity.Netcode
                 return false;
             }
 
-            IsClient = true;
             links[0] = tcp.GetStream();
             Read(0, links[0]);
             return true;
@@ -233,7 +227,7 @@ namespace Unity.Netcode
         /// <summary>Test seam: runs this peer without sockets as the host (0) or as client <paramref name="localId"/>.</summary>
         public void StartOffline(ulong localId, params ulong[] others)
         {
-            offline = IsClient = IsConnectedClient = true;
+            offline = IsConnectedClient = true;
             IsServer = localId == 0;
             LocalClientId = localId;
             connected.AddRange(new[] { localId }.Concat(others).Distinct().OrderBy(id => id));
@@ -257,7 +251,7 @@ namespace Unity.Netcode
             foreach (var link in links.Values) link.Dispose();
             links.Clear();
             connected.Clear();
-            IsServer = IsClient = IsConnectedClient = offline = false;
+            IsServer = IsConnectedClient = offline = false;
         }
 
         internal void Send(string name, ulong[] targets, byte[] bytes)
@@ -297,7 +291,6 @@ namespace Unity.Netcode
             connected.Add(id);
             Write(links[id], Welcome, BitConverter.GetBytes(id));
             Read(id, links[id]);
-            OnClientConnectedCallback?.Invoke(id);
         }
 
         private void Arrived(ulong peer, string name, byte[] bytes)
@@ -312,7 +305,6 @@ namespace Unity.Netcode
             connected.Add(0);
             connected.Add(LocalClientId);
             IsConnectedClient = true;
-            OnClientConnectedCallback?.Invoke(LocalClientId);
         }
 
         private void Lost(ulong peer, Stream link)
