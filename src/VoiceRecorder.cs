@@ -116,7 +116,7 @@ internal sealed class VoiceRecorder : MonoBehaviour, IMicrophoneSubscriber, IVoi
         if (manager == null || format == null) return;
 
         var rate = Cfg.TransmitSampleRate.Value;
-        var samples = AudioCodec.Resample(AudioCodec.Downmix(raw, format.Channels), format.SampleRate, rate);
+        var samples = ToMono(raw, rate);
         if (Cfg.TrimSilence.Value) samples = AudioCodec.TrimSilence(samples, rate);
         if (samples.Length < Cfg.MinClipSeconds.Value * rate)
         {
@@ -173,8 +173,11 @@ internal sealed class VoiceRecorder : MonoBehaviour, IMicrophoneSubscriber, IVoi
         var manager = MimicManager.Instance;
         if (manager == null || format == null || raw.Length == 0) return;
         var rate = Cfg.AiStreamSampleRate.Value;
-        manager.SubmitUtterance(AudioCodec.Resample(AudioCodec.Downmix(raw, format.Channels), format.SampleRate, rate), rate);
+        manager.SubmitUtterance(ToMono(raw, rate), rate);
     }
+
+    /// <summary>Microphone samples in its own format, as mono at <paramref name="rate"/>.</summary>
+    private float[] ToMono(float[] raw, int rate) => AudioCodec.Resample(AudioCodec.Downmix(raw, format!.Channels), format.SampleRate, rate);
 
     private void OnGUI()
     {
