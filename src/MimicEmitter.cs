@@ -60,8 +60,8 @@ internal sealed class MimicEmitter : MonoBehaviour
         source.spatialBlend = 1f;
         // Doppler is off so a moving enemy does not bend the pitch away from a real voice.
         source.dopplerLevel = 0f;
-        // These fixed values only stay in effect when MatchOwnerVoice has no owner or voice source
-        // to copy.
+        // MatchOwnerVoice sets these fixed values again before each clip; they only stay in effect
+        // when it has no owner or voice source to copy.
         source.rolloffMode = AudioRolloffMode.Linear;
         source.minDistance = 2f;
         source.maxDistance = 45f;
@@ -78,6 +78,12 @@ internal sealed class MimicEmitter : MonoBehaviour
     /// </summary>
     private void MatchOwnerVoice(PlayerControllerB? owner)
     {
+        // Back to the defaults first, so nothing of an earlier clip's owner carries over.
+        source!.outputAudioMixerGroup = null;
+        source.rolloffMode = AudioRolloffMode.Linear;
+        source.minDistance = 2f;
+        source.maxDistance = 45f;
+
         if (owner == null)
         {
             return;
