@@ -1,8 +1,6 @@
 using System;
-using System.Buffers;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Unity.Collections;
 using Unity.Netcode;
@@ -288,7 +286,7 @@ namespace LethalMimics
                 // The host may address several clients. A client only ever sends to targets[0],
                 // the host.
                 if (IsServer)
-                    Net.CustomMessagingManager.SendNamedMessage(message, (IReadOnlyList<ulong>)targets, w, NetworkDelivery.ReliableFragmentedSequenced);
+                    Net.CustomMessagingManager.SendNamedMessage(message, targets, w, NetworkDelivery.ReliableFragmentedSequenced);
                 else
                     Net.CustomMessagingManager.SendNamedMessage(message, targets[0], w, NetworkDelivery.ReliableFragmentedSequenced);
             }
@@ -442,7 +440,7 @@ namespace LethalMimics
             using var w = new FastBufferWriter(16, Allocator.Temp);
             w.WriteValueSafe(in owner);
             w.WriteValueSafe(in id);
-            Net.CustomMessagingManager.SendNamedMessage(MsgRemove, (IReadOnlyList<ulong>)targets, w, NetworkDelivery.ReliableSequenced);
+            Net.CustomMessagingManager.SendNamedMessage(MsgRemove, targets, w, NetworkDelivery.ReliableSequenced);
         }
 
         private void RemoveLocal(ulong owner, uint id)
@@ -637,7 +635,7 @@ namespace LethalMimics
                 w.WriteValueSafe(in volume);
                 w.WriteValueSafe(in start);
                 w.WriteValueSafe(in length);
-                Net.CustomMessagingManager.SendNamedMessage(MsgPlay, (IReadOnlyList<ulong>)targets, w, NetworkDelivery.ReliableFragmentedSequenced);
+                Net.CustomMessagingManager.SendNamedMessage(MsgPlay, targets, w, NetworkDelivery.ReliableFragmentedSequenced);
             }
 
             // The host never receives its own message, so play it locally as well.
