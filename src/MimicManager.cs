@@ -34,7 +34,7 @@ namespace LethalMimics
 
         private uint nextLocalId = 1;
         private uint nextVoiceId = 1;
-        private uint nextGeneratedId = 0x80000000;
+        private uint nextGeneratedId = GeneratedIdBit;
 
         private bool registered;
 
