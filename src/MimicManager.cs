@@ -670,9 +670,9 @@ namespace LethalMimics
             SendTransfer(MsgClip, clip.Owner, clip.Id, clip.SampleRate, clip.Encoded, ClientsExcept(owner));
 
             // Half the usual pitch spread. With PitchVariation 0.2, the pitch falls in 0.9..1.1.
-            var bell = Cfg.PitchVariation.Value * 0.5f;
+            var spread = Cfg.PitchVariation.Value * 0.5f;
             HostBroadcastPlay(enemy, clip,
-                1f + UnityEngine.Random.Range(-bell, bell),
+                1f + UnityEngine.Random.Range(-spread, spread),
                 UnityEngine.Random.Range(Mathf.Min(Cfg.MinVolume.Value, 1f), 1f), 0, clip.SampleCount);
             // The clip is kept 20 s past its own length before it is withdrawn everywhere.
             StartCoroutine(RemoveGeneratedLater(clip, clip.Duration + 20f));
